@@ -236,6 +236,7 @@ internal sealed class MainForm : Form {
         Panel body; var page = NewPage("INTEGRITY CHECK", "Know your vault is intact.", "Check the password and detect vault damage or tampering without restoring files.", out body);
         AddField(body, "Encrypted vault", 3, out verifyVault, "Browse…", delegate { BrowseVault(verifyVault); });
         var hidden = Secondary("Find hidden vault…", 0, 80, 180); hidden.Click += delegate { FindHidden(verifyVault); }; body.Controls.Add(hidden);
+        var reveal = Secondary("Unhide vault", 195, 80, 150); reveal.Click += delegate { Reveal(verifyVault.Text.Trim()); }; body.Controls.Add(reveal);
         body.Controls.Add(LabelAt("Vault password", 0, 155, 600, 24, 10, Ink, true));
         verifyPassword = Input(0, 187, 658, true); body.Controls.Add(verifyPassword);
         var show = Check("Show password", 0, 236, 190, false); show.CheckedChanged += delegate { verifyPassword.UseSystemPasswordChar = !show.Checked; }; body.Controls.Add(show);
