@@ -50,7 +50,6 @@ namespace FolderLocker
 			// A subfolder's path is always longer than its parent's, so longest first is deepest first.
 			foreach (SnapshotEntry folder in snapshot.Entries.Where(x => x.IsDirectory).OrderByDescending(x => x.RelativePath.Length)) Delete(Path.Combine(root, folder.RelativePath), true);
 			Delete(root, true);
-			report("Readable originals removed.");
 		}
 
 		private static void Delete(string path, bool isDirectory)

@@ -153,7 +153,7 @@ namespace FolderLocker
 							token.ThrowIfCancellationRequested();
 							string relative = reader.ReadString(); bool isDirectory = reader.ReadBoolean(); long length = reader.ReadInt64(); var time = new DateTime(reader.ReadInt64(), DateTimeKind.Utc); byte[] zone = ReadZone(reader);
 							string path = Path.GetFullPath(Path.Combine(stage, relative));
-							if (!FolderLibrary.Contains(stage, path) || string.Equals(path.TrimEnd('\\', '/'), stage, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("The vault lists a path outside its folder.");
+							if (!path.StartsWith(stage + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("The vault lists a path outside its folder.");
 							if (isDirectory) { Directory.CreateDirectory(path); DownloadMetadata.Write(path, zone); folders.Add(new KeyValuePair<string, DateTime>(path, time)); continue; }
 							using (var restored = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
 							using (var sha = SHA256.Create())
@@ -208,9 +208,8 @@ namespace FolderLocker
 		/// </summary>
 		private static byte[] Authenticate(FileStream file, string password, CancellationToken token, IProgress<VaultProgress> progress, out byte[] header)
 		{
-			header = new byte[HeaderBytes + CheckBytes]; int read = 0, n;
-			while (read < header.Length && (n = file.Read(header, read, header.Length - read)) > 0) read += n;
-			if (read < header.Length || file.Length < header.Length + 16 + TagBytes || !EqualBytes(header.Take(8).ToArray(), Magic)) throw new InvalidDataException("This file is not a Folder Locker vault, or it is incomplete.");
+			header = ReadBytes(file, HeaderBytes + CheckBytes);
+			if (header.Length < HeaderBytes + CheckBytes || file.Length < header.Length + 16 + TagBytes || !EqualBytes(header.Take(8).ToArray(), Magic)) throw new InvalidDataException("This file is not a Folder Locker vault, or it is incomplete.");
 			int iterations = BitConverter.ToInt32(header, 12);
 			if (BitConverter.ToInt32(header, 8) != Version || iterations < 10000 || iterations > 10000000) throw new InvalidDataException("This vault was made by an unsupported version of the app, or its header is damaged.");
 			Report(progress, "Checking the password…", 0, 0);
@@ -220,13 +219,16 @@ namespace FolderLocker
 			{
 				file.Position = 0; long length = file.Length - TagBytes;
 				var tagged = new MacStream(file, mac, length); var buffer = new byte[1 << 20];
-				while ((n = tagged.Read(buffer, 0, buffer.Length)) > 0) { token.ThrowIfCancellationRequested(); Report(progress, "Verifying the vault…", file.Position, length); }
+				while (tagged.Read(buffer, 0, buffer.Length) > 0) { token.ThrowIfCancellationRequested(); Report(progress, "Verifying the vault…", file.Position, length); }
 				mac.TransformFinalBlock(buffer, 0, 0);
-				var tag = new byte[TagBytes]; read = 0;
-				while (read < TagBytes && (n = file.Read(tag, read, TagBytes - read)) > 0) read += n;
-				if (file.Position != length + TagBytes || !EqualBytes(mac.Hash, tag)) throw new InvalidDataException("The vault is damaged or was changed: its authentication tag does not match. Use another copy of the vault.");
+				if (!EqualBytes(mac.Hash, ReadBytes(file, TagBytes))) throw new InvalidDataException("The vault is damaged or was changed: its authentication tag does not match. Use another copy of the vault.");
 			}
 			return keys;
+		}
+
+		private static byte[] ReadBytes(Stream stream, int count)
+		{
+			using (var reader = new BinaryReader(stream, Encoding.UTF8, true)) return reader.ReadBytes(count);
 		}
 
 		/// <summary>
