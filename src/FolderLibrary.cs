@@ -206,7 +206,8 @@ namespace FolderLocker
         /// </summary>
         public ManagedFolder AddAndLock(string source, string vault, string password, System.Threading.CancellationToken token, IProgress<VaultProgress> progress)
         {
-            source = Path.GetFullPath(source).TrimEnd('\\', '/'); vault = Path.GetFullPath(vault);
+            // A drive root keeps its separator: D: alone would name the drive's current folder.
+            source = Path.GetFullPath(source); if (Path.GetDirectoryName(source) != null) { source = source.TrimEnd('\\', '/'); } vault = Path.GetFullPath(vault);
             ValidateLocations(vault, source);
             // The scan counts files and subfolders combined. More than 4,096 is refused before any
             // vault is written.

@@ -366,10 +366,11 @@ internal sealed class MainForm : Form {
 
     /// <summary>
     /// Suggests a vault beside the folder: trailing separators are trimmed first, so D:\Photos\
-    /// gives D:\Photos.flhv rather than a file inside the folder.
+    /// gives D:\Photos.flhv rather than a file inside the folder. A drive root has nothing beside
+    /// it, so no vault is suggested for D:\.
     /// </summary>
     private void SetSource(string path) {
-        source.Text = path; string parent = path.TrimEnd(Path.DirectorySeparatorChar); lockVault.Text = parent + ".flhv";
+        source.Text = path; string parent = path.TrimEnd(Path.DirectorySeparatorChar); lockVault.Text = Path.GetDirectoryName(path) == null ? "" : parent + ".flhv";
     }
 
     /// <summary>

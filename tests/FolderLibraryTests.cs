@@ -182,6 +182,7 @@ namespace FolderLocker.Tests
                 Assert.Throws<IOException>(() => library.AddAndLock(inside, work.Path("inner.flhv"), Workspace.Password, None, null));
                 Assert.Throws<IOException>(() => library.AddAndLock(work.MakeTree("other"), work.Path("private/other.flhv"), Workspace.Password, None, null));
                 Assert.Throws<IOException>(() => library.AddAndLock(work.Path("other"), work.Path("other/other.flhv"), Workspace.Password, None, null));
+                Assert.Throws<IOException>(() => library.AddAndLock(Path.GetPathRoot(work.Path("other")), work.Path("root.flhv"), Workspace.Password, None, null));
                 Assert.True(Directory.Exists(inside) && Directory.Exists(work.Path("other")));
                 Assert.Single(library.Folders);
 
