@@ -370,7 +370,7 @@ internal sealed class MainForm : Form {
     /// it, so no vault is suggested for D:\.
     /// </summary>
     private void SetSource(string path) {
-        source.Text = path; string parent = path.TrimEnd(Path.DirectorySeparatorChar); lockVault.Text = Path.GetDirectoryName(path) == null ? "" : parent + ".flhv";
+        source.Text = path; string folder = path.TrimEnd(Path.DirectorySeparatorChar); lockVault.Text = Path.GetDirectoryName(path) == null ? "" : folder + ".flhv";
     }
 
     /// <summary>
@@ -725,12 +725,12 @@ internal sealed class MainForm : Form {
         // If a copy is needed and the saved path is taken, a suffix is added, so D:\Photos becomes
         // D:\Photos permanently unlocked.
         string permanent = folder.FolderPath; if (createCopy && (Directory.Exists(permanent) || File.Exists(permanent))) permanent += " permanently unlocked";
-        string prompt_text = "Removing “" + folder.Name + "” leaves it permanently readable and stops automatic locking. The encrypted vault is kept as a backup.";
-        if (folder.Checkpoint != null) prompt_text += " An interrupted removal needs a new folder for the full saved copy. Any remaining files are kept separately; combine later changes yourself.";
-        if (folder.RestoreStagePath != null) prompt_text += " A partial restore may remain at " + folder.RestoreStagePath + ". Review it separately; it is kept for recovery.";
+        string promptText = "Removing “" + folder.Name + "” leaves it permanently readable and stops automatic locking. The encrypted vault is kept as a backup.";
+        if (folder.Checkpoint != null) promptText += " An interrupted removal needs a new folder for the full saved copy. Any remaining files are kept separately; combine later changes yourself.";
+        if (folder.RestoreStagePath != null) promptText += " A partial restore may remain at " + folder.RestoreStagePath + ". Review it separately; it is kept for recovery.";
         // The output box in the dialog can be edited only when a copy will be created; the
         // location typed there is passed to RemoveFromApp.
-        CredentialDialog prompt = new CredentialDialog("Remove from app — permanent unlock", prompt_text, permanent, createCopy); Action clear = delegate () { prompt.ClearPassword(); };
+        CredentialDialog prompt = new CredentialDialog("Remove from app — permanent unlock", promptText, permanent, createCopy); Action clear = delegate () { prompt.ClearPassword(); };
         using (prompt) {
             activeCredential = prompt;
             try { if (prompt.ShowDialog(this) != DialogResult.OK) return; } finally { activeCredential = null; }
