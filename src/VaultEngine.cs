@@ -60,7 +60,7 @@ namespace FolderLocker
 			long total = entries.Sum(x => x.Length), done = 0;
 			var header = new byte[HeaderBytes]; var random = new byte[48];
 			using (var generator = RandomNumberGenerator.Create()) generator.GetBytes(random);
-			Buffer.BlockCopy(Magic, 0, header, 0, 8); Buffer.BlockCopy(BitConverter.GetBytes(Version), 0, header, 8, 4);
+			Buffer.BlockCopy(Magic, 0, header, 0, Magic.Length); Buffer.BlockCopy(BitConverter.GetBytes(Version), 0, header, 8, 4);
 			Buffer.BlockCopy(BitConverter.GetBytes(Iterations), 0, header, 12, 4); Buffer.BlockCopy(random, 0, header, 16, 48); // salt (32 bytes), then IV (16)
 			Report(progress, "Deriving the vault keys…", 0, 0);
 			byte[] keys = DeriveKeys(password, header);
@@ -209,7 +209,7 @@ namespace FolderLocker
 		private static byte[] Authenticate(FileStream file, string password, CancellationToken token, IProgress<VaultProgress> progress, out byte[] header)
 		{
 			header = ReadBytes(file, HeaderBytes + CheckBytes);
-			if (header.Length < HeaderBytes + CheckBytes || file.Length < header.Length + 16 + TagBytes || !EqualBytes(header.Take(8).ToArray(), Magic)) throw new InvalidDataException("This file is not a Folder Locker vault, or it is incomplete.");
+			if (header.Length < HeaderBytes + CheckBytes || file.Length < header.Length + 16 + TagBytes || !EqualBytes(header.Take(Magic.Length).ToArray(), Magic)) throw new InvalidDataException("This file is not a Folder Locker vault, or it is incomplete.");
 			int iterations = BitConverter.ToInt32(header, 12);
 			if (BitConverter.ToInt32(header, 8) != Version || iterations < 10000 || iterations > 10000000) throw new InvalidDataException("This vault was made by an unsupported version of the app, or its header is damaged.");
 			Report(progress, "Checking the password…", 0, 0);
