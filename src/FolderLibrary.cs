@@ -153,8 +153,8 @@ namespace FolderLocker
         /// A new serializer is built on each call. The item limit bounds how many objects one read
         /// or write may touch.
         /// </summary>
-        static System.Runtime.Serialization.DataContractSerializer Serializer()
-        { return new System.Runtime.Serialization.DataContractSerializer(typeof(LibraryData), new System.Runtime.Serialization.DataContractSerializerSettings { MaxItemsInObjectGraph = 1000000 }); }
+        static DataContractSerializer Serializer()
+        { return new DataContractSerializer(typeof(LibraryData), new DataContractSerializerSettings { MaxItemsInObjectGraph = 1000000 }); }
         /// <summary>
         /// Normalizes the path first because stored VaultPath values are full paths. The match
         /// ignores case.
@@ -194,7 +194,7 @@ namespace FolderLocker
             var left = parent.TrimEnd('\\', '/');
             var right = child.TrimEnd('\\', '/');
             return string.Equals(left, right, StringComparison.OrdinalIgnoreCase)
-                || child.StartsWith(parent.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+                || child.StartsWith(left + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -341,7 +341,7 @@ namespace FolderLocker
             }
             // Clears only the read-only attribute on the visible folder and keeps its other
             // attributes.
-            var attributes = File.GetAttributes(visible); File.SetAttributes(visible, attributes & ~System.IO.FileAttributes.ReadOnly);
+            var attributes = File.GetAttributes(visible); File.SetAttributes(visible, attributes & ~FileAttributes.ReadOnly);
             int previous = data.Folders.IndexOf(record); data.Folders.RemoveAt(previous);
             // On save failure the record is reinserted at its old index, so list order is
             // unchanged.
