@@ -380,9 +380,7 @@ internal sealed class MainForm : Form {
     /// </summary>
     private void SuggestDestination() {
         if (string.IsNullOrWhiteSpace(unlockVault.Text)) { destination.Clear(); destination.ReadOnly = false; return; }
-        if (!string.IsNullOrWhiteSpace(unlockVault.Text)) {
-            try { ManagedFolder record = library.FindVault(unlockVault.Text); destination.Text = record == null ? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(unlockVault.Text)), RestoreName(unlockVault.Text)) : record.FolderPath; destination.ReadOnly = record != null; } catch {}
-        }
+        try { ManagedFolder record = library.FindVault(unlockVault.Text); destination.Text = record == null ? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(unlockVault.Text)), RestoreName(unlockVault.Text)) : record.FolderPath; destination.ReadOnly = record != null; } catch {}
     }
 
     /// <summary>
@@ -455,9 +453,6 @@ internal sealed class MainForm : Form {
     /// input so the caller can store it in a field.
     /// </summary>
     private static void AddField(Panel panel, string title, int y, out TextBox input, string buttonText, EventHandler action) { panel.Controls.Add(LabelAt(title, 0, y, 650, 24, 10, Ink, true)); input = Input(0, y + 32, 498, false); panel.Controls.Add(input); var button = Secondary(buttonText, 512, y + 29, 146); button.Click += action; panel.Controls.Add(button); }
-
-
-
 
     /// <summary>
     /// True during a user operation or an automatic relock pass, which RunOperation alone does not
